@@ -1,0 +1,139 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace wav2msu.Tests
+{
+	// Runs the built program as its users do, in a working directory of its own, on WAV files
+	// written here.
+	public class ProgramTests : IDisposable
+	{
+		readonly string dir = Directory.CreateTempSubdirectory().FullName;
+
+		public void Dispose() => Directory.Delete(dir, true);
+
+		static string Start(string workDir, string file, params string[] args)
+		{
+			var start = new ProcessStartInfo(file) { WorkingDirectory = workDir, RedirectStandardOutput = true };
+			foreach (string arg in args)
+			{
+				start.ArgumentList.Add(arg);
+			}
+			using Process process = Process.Start(start);
+			string output = process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			return output;
+		}
+
+		static string Run(string workDir, params string[] args) =>
+			Start(workDir, "dotnet", args.Prepend(Path.Combine(AppContext.BaseDirectory, "wav2msu.dll")).ToArray());
+
+		// Writes a canonical 16-bit 44.1 kHz stereo WAV of noise; returns its data bytes in hex.
+		string Wav(string name, int frames)
+		{
+			byte[] data = new byte[frames * 4];
+			new Random(frames).NextBytes(data);
+			using BinaryWriter wav = new BinaryWriter(File.Create(InDir(name)));
+			wav.Write("RIFF"u8);
+			wav.Write(36 + data.Length);
+			wav.Write("WAVEfmt "u8);
+			wav.Write(16);
+			wav.Write(0x00020001); // PCM, 2 channels
+			wav.Write(44100);
+			wav.Write(176400);
+			wav.Write(0x00100004); // 4 bytes a frame, 16 bits
+			wav.Write("data"u8);
+			wav.Write(data.Length);
+			wav.Write(data);
+			return Convert.ToHexString(data);
+		}
+
+		// Checks the "MSU1" mark; returns the loop point and the samples in hex.
+		(uint, string) Pcm(string name)
+		{
+			byte[] pcm = File.ReadAllBytes(InDir(name));
+			Assert.Equal("MSU1", System.Text.Encoding.ASCII.GetString(pcm, 0, 4));
+			return (BitConverter.ToUInt32(pcm, 4), Convert.ToHexString(pcm, 8, pcm.Length - 8));
+		}
+
+		string[] Files() => Directory.GetFiles(dir).Select(Path.GetFileName).Order().ToArray();
+
+		string InDir(string name) => Path.Combine(dir, name);
+
+		[Fact]
+		public void PlainConversionWritesPcmBesideInput()
+		{
+			string data = Wav("in.wav", 100);
+			Run(AppContext.BaseDirectory, InDir("in.wav"));
+			Assert.Equal((0u, data), Pcm("in.pcm"));
+		}
+
+		[Fact]
+		public void NamedOutput()
+		{
+			string data = Wav("in.wav", 100);
+			Run(dir, "in.wav", "out.pcm");
+			Assert.Equal((0u, data), Pcm("out.pcm"));
+		}
+
+		[Fact]
+		public void LoopPointDecimalHexAndBad()
+		{
+			string data = Wav("in.wav", 100);
+			foreach (string loopPoint in new[] { "1234", "0x4D2" })
+			{
+				Run(dir, "in.wav", "-l", loopPoint);
+				Assert.Equal((1234u, data), Pcm("in.pcm"));
+				File.Delete(InDir("in.pcm"));
+			}
+			Assert.StartsWith("Loop point in bad format.", Run(dir, "in.wav", "-l", "12z"));
+			Assert.Equal(new[] { "in.wav" }, Files());
+		}
+
+		[Fact]
+		public void IntroGoesFirstAndSetsLoopPoint()
+		{
+			string intro = Wav("intro.wav", 30);
+			string main = Wav("main.wav", 100);
+			Run(dir, "main.wav", "-i", "intro.wav");
+			Assert.Equal((30u, intro + main), Pcm("main.pcm"));
+		}
+
+		[Fact]
+		public void OtherArgumentsPrintUsage()
+		{
+			Wav("in.wav", 10);
+			Assert.StartsWith("Usage: wav2msu infile.wav", Run(dir, "in.wav", "-x", "1"));
+			Assert.Equal(new[] { "in.wav" }, Files());
+		}
+
+		[Fact]
+		public void InvalidInputIsRejected()
+		{
+			Wav("in.wav", 10);
+			byte[] good = File.ReadAllBytes(InDir("in.wav"));
+			var cases = new (int offset, byte[] patch, string message)[]
+			{
+				(0, "RIFX"u8.ToArray(), "Incorrect header"),
+				(20, new byte[] { 3 }, "Sound is not in PCM format."),
+				(22, new byte[] { 1 }, "Sound is not 16 bits 44.1kHz stereo."),
+				(34, new byte[] { 8 }, "Sound is not 16 bits 44.1kHz stereo."),
+				(24, BitConverter.GetBytes(22050), "Sound is not 16 bits 44.1kHz stereo."),
+				(-1, null, "Sample data not where it was expected."),
+			};
+			foreach (var (offset, patch, message) in cases)
+			{
+				// Offset -1 puts a LIST chunk between "fmt " and "data".
+				byte[] bad = offset < 0 ? good[..36].Concat("LIST\u0004\0\0\0INFO"u8.ToArray()).Concat(good[36..]).ToArray() : good.ToArray();
+				patch?.CopyTo(bad, offset);
+				File.WriteAllBytes(InDir("bad.wav"), bad);
+				Assert.StartsWith(message, Run(dir, "bad.wav"));
+			}
+			File.Move(InDir("in.wav"), InDir("in.raw"));
+			Assert.StartsWith("Expected a .wav file.", Run(dir, "in.raw"));
+			Assert.Equal(new[] { "bad.wav", "in.raw" }, Files());
+		}
+	}
+}
