@@ -10,6 +10,7 @@ namespace wav2msu.Tests
 	// written here.
 	public class ProgramTests : IDisposable
 	{
+		static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
 		readonly string dir = Directory.CreateTempSubdirectory().FullName;
 
 		public void Dispose() => Directory.Delete(dir, true);
@@ -29,6 +30,13 @@ namespace wav2msu.Tests
 
 		static string Run(string workDir, params string[] args) =>
 			Start(workDir, "dotnet", args.Prepend(Path.Combine(AppContext.BaseDirectory, "wav2msu.dll")).ToArray());
+
+		// Makes an .ogg or .flac input with Debian's oggenc or flac, then deletes the source WAV.
+		void Encode(string tool, string output, string wav)
+		{
+			Start(dir, tool, "-o", output, wav);
+			File.Delete(InDir(wav));
+		}
 
 		// Writes a canonical 16-bit 44.1 kHz stereo WAV of noise; returns its data bytes in hex.
 		string Wav(string name, int frames)
@@ -134,6 +142,42 @@ namespace wav2msu.Tests
 			File.Move(InDir("in.wav"), InDir("in.raw"));
 			Assert.StartsWith("Expected a .wav file.", Run(dir, "in.raw"));
 			Assert.Equal(new[] { "bad.wav", "in.raw" }, Files());
+		}
+
+		[Fact]
+		public void OggInput()
+		{
+			Wav("song.wav", 44100);
+			Encode("oggenc", "song.ogg", "song.wav");
+			Assert.StartsWith("File is in Ogg Vorbis format, but oggdec.exe is not available.", Run(dir, InDir("song.ogg")));
+			Assert.Equal(new[] { "song.ogg" }, Files());
+			Run(Stubs, InDir("song.ogg"));
+			(uint loopPoint, string samples) = Pcm("song.pcm");
+			Assert.Equal((0u, 44100 * 4), (loopPoint, samples.Length / 2));
+			Assert.Equal(new[] { "song.ogg", "song.pcm" }, Files());
+		}
+
+		[Fact]
+		public void FlacInput()
+		{
+			string data = Wav("song.wav", 1000);
+			Encode("flac", "song.flac", "song.wav");
+			Run(Stubs, InDir("song.flac"), InDir("out.pcm"));
+			Assert.Equal((0u, data), Pcm("out.pcm"));
+			Assert.Equal(new[] { "out.pcm", "song.flac" }, Files());
+		}
+
+		[Fact]
+		public void DecodedIntro()
+		{
+			Wav("intro.wav", 300);
+			Encode("flac", "intro.flac", "intro.wav");
+			string main = Wav("main.wav", 100);
+			Run(Stubs, InDir("main.wav"), "-i", InDir("intro.flac"));
+			(uint loopPoint, string samples) = Pcm("main.pcm");
+			Assert.Equal(300u, loopPoint);
+			Assert.EndsWith(main, samples);
+			Assert.Equal(new[] { "intro.flac", "main.pcm", "main.wav" }, Files());
 		}
 	}
 }
