@@ -122,20 +122,24 @@ namespace wav2msu.Tests
 		{
 			Wav("in.wav", 10);
 			byte[] good = File.ReadAllBytes(InDir("in.wav"));
-			var cases = new (int offset, byte[] patch, string message)[]
+			byte[] Patched(int offset, byte[] patch)
 			{
-				(0, "RIFX"u8.ToArray(), "Incorrect header"),
-				(20, new byte[] { 3 }, "Sound is not in PCM format."),
-				(22, new byte[] { 1 }, "Sound is not 16 bits 44.1kHz stereo."),
-				(34, new byte[] { 8 }, "Sound is not 16 bits 44.1kHz stereo."),
-				(24, BitConverter.GetBytes(22050), "Sound is not 16 bits 44.1kHz stereo."),
-				(-1, null, "Sample data not where it was expected."),
+				byte[] bad = good.ToArray();
+				patch.CopyTo(bad, offset);
+				return bad;
+			}
+			var cases = new (byte[] bad, string message)[]
+			{
+				(Patched(0, "RIFX"u8.ToArray()), "Incorrect header"),
+				(Patched(20, new byte[] { 3 }), "Sound is not in PCM format."),
+				(Patched(22, new byte[] { 1 }), "Sound is not 16 bits 44.1kHz stereo."),
+				(Patched(34, new byte[] { 8 }), "Sound is not 16 bits 44.1kHz stereo."),
+				(Patched(24, BitConverter.GetBytes(22050)), "Sound is not 16 bits 44.1kHz stereo."),
+				// A LIST chunk between "fmt " and "data".
+				(good[..36].Concat("LIST\u0004\0\0\0INFO"u8.ToArray()).Concat(good[36..]).ToArray(), "Sample data not where it was expected."),
 			};
-			foreach (var (offset, patch, message) in cases)
+			foreach (var (bad, message) in cases)
 			{
-				// Offset -1 puts a LIST chunk between "fmt " and "data".
-				byte[] bad = offset < 0 ? good[..36].Concat("LIST\u0004\0\0\0INFO"u8.ToArray()).Concat(good[36..]).ToArray() : good.ToArray();
-				patch?.CopyTo(bad, offset);
 				File.WriteAllBytes(InDir("bad.wav"), bad);
 				Assert.StartsWith(message, Run(dir, "bad.wav"));
 			}
