@@ -73,6 +73,11 @@ namespace wav2msu
 				int introDataSize = Validate(intro);
 				if (introDataSize == -1)
 				{
+					intro.Close();
+					if (introWasOgg)
+					{
+						File.Delete(introFile);
+					}
 					return;
 				}
 				introData = intro.ReadBytes(introDataSize);
@@ -96,7 +101,7 @@ namespace wav2msu
 			}
 
 			// Decoded files get a .wav path beside the input; an empty string means decoding could
-			// not start and has already been reported.
+			// not start or failed and has already been reported.
 			inFile = Ogg(inFile, ref transcoded);
 			if (inFile == "")
 			{
@@ -113,6 +118,11 @@ namespace wav2msu
 			int dataSize = Validate(wav);
 			if (dataSize == -1)
 			{
+				wav.Close();
+				if (transcoded)
+				{
+					File.Delete(inFile);
+				}
 				return;
 			}
 
@@ -211,6 +221,11 @@ namespace wav2msu
 				ogg.StartInfo.RedirectStandardInput = true;
 				ogg.Start();
 				ogg.WaitForExit();
+				if (ogg.ExitCode != 0)
+				{
+					Console.WriteLine("oggdec.exe could not decode the file.");
+					return "";
+				}
 
 				return outFile;
 			}
@@ -233,6 +248,11 @@ namespace wav2msu
 				flac.StartInfo.RedirectStandardInput = true;
 				flac.Start();
 				flac.WaitForExit();
+				if (flac.ExitCode != 0)
+				{
+					Console.WriteLine("flac.exe could not decode the file.");
+					return "";
+				}
 
 				return outFile;
 			}

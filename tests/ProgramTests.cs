@@ -38,8 +38,8 @@ namespace wav2msu.Tests
 			File.Delete(InDir(wav));
 		}
 
-		// Writes a canonical 16-bit 44.1 kHz stereo WAV of noise; returns its data bytes in hex.
-		string Wav(string name, int frames)
+		// Writes a canonical 16-bit stereo WAV of noise, 44.1 kHz by default; returns its data bytes in hex.
+		string Wav(string name, int frames, int rate = 44100)
 		{
 			byte[] data = new byte[frames * 4];
 			new Random(frames).NextBytes(data);
@@ -49,7 +49,7 @@ namespace wav2msu.Tests
 			wav.Write("WAVEfmt "u8);
 			wav.Write(16);
 			wav.Write(0x00020001); // PCM, 2 channels
-			wav.Write(44100);
+			wav.Write(rate);
 			wav.Write(176400);
 			wav.Write(0x00100004); // 4 bytes a frame, 16 bits
 			wav.Write("data"u8);
@@ -159,6 +159,8 @@ namespace wav2msu.Tests
 			(uint loopPoint, string samples) = Pcm("song.pcm");
 			Assert.Equal((0u, 44100 * 4), (loopPoint, samples.Length / 2));
 			Assert.Equal(new[] { "song.ogg", "song.pcm" }, Files());
+			File.WriteAllText(InDir("bad.ogg"), "not Ogg Vorbis");
+			Assert.StartsWith("oggdec.exe could not decode the file.", Run(Stubs, InDir("bad.ogg")));
 		}
 
 		[Fact]
@@ -168,7 +170,9 @@ namespace wav2msu.Tests
 			Encode("flac", "song.flac", "song.wav");
 			Run(Stubs, InDir("song.flac"), InDir("out.pcm"));
 			Assert.Equal((0u, data), Pcm("out.pcm"));
-			Assert.Equal(new[] { "out.pcm", "song.flac" }, Files());
+			File.WriteAllText(InDir("bad.flac"), "not FLAC");
+			Assert.StartsWith("flac.exe could not decode the file.", Run(Stubs, InDir("bad.flac")));
+			Assert.Equal(new[] { "bad.flac", "out.pcm", "song.flac" }, Files());
 		}
 
 		[Fact]
@@ -177,11 +181,16 @@ namespace wav2msu.Tests
 			Wav("intro.wav", 300);
 			Encode("flac", "intro.flac", "intro.wav");
 			string main = Wav("main.wav", 100);
+			// A decoded file that fails validation, as the track and as the intro.
+			Wav("slow.wav", 100, 22050);
+			Encode("flac", "slow.flac", "slow.wav");
+			Assert.StartsWith("Sound is not 16 bits 44.1kHz stereo.", Run(Stubs, InDir("slow.flac")));
+			Assert.StartsWith("Sound is not 16 bits 44.1kHz stereo.", Run(Stubs, InDir("main.wav"), "-i", InDir("slow.flac")));
 			Run(Stubs, InDir("main.wav"), "-i", InDir("intro.flac"));
 			(uint loopPoint, string samples) = Pcm("main.pcm");
 			Assert.Equal(300u, loopPoint);
 			Assert.EndsWith(main, samples);
-			Assert.Equal(new[] { "intro.flac", "main.pcm", "main.wav" }, Files());
+			Assert.Equal(new[] { "intro.flac", "main.pcm", "main.wav", "slow.flac" }, Files());
 		}
 	}
 }
