@@ -183,8 +183,8 @@ namespace wav2msu
 
 			// After bitsPerSample the reader sits at offset 36, so the "data" chunk id must follow
 			// immediately or the file is rejected.
-			UInt32 mx = wav.ReadUInt32();
-			if (mx != 0x61746164)
+			UInt32 dataChunkId = wav.ReadUInt32();
+			if (dataChunkId != 0x61746164)
 			{
 				Console.WriteLine("Sample data not where it was expected.");
 				return -1;
