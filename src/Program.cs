@@ -15,7 +15,7 @@ namespace wav2msu
 			byte[] introData = null;
 			
 			bool transcoded = false;
-			bool introWasOgg = false;
+			bool introTranscoded = false;
 					
 			if(args.Length == 1)
 			{
@@ -62,7 +62,7 @@ namespace wav2msu
 				string inPathNoExt = Path.Combine(Path.GetDirectoryName(inFile), Path.GetFileNameWithoutExtension(inFile));
 				outFile = inPathNoExt + ".pcm";
 
-				string introFile = Ogg(args[2], ref introWasOgg);
+				string introFile = Transcode(args[2], ref introTranscoded);
 				if (introFile == "")
 				{
 					return;
@@ -74,7 +74,7 @@ namespace wav2msu
 				if (introDataSize == -1)
 				{
 					intro.Close();
-					if (introWasOgg)
+					if (introTranscoded)
 					{
 						File.Delete(introFile);
 					}
@@ -85,7 +85,7 @@ namespace wav2msu
 				// is bytes / 4; e.g. 176400 intro bytes give 44100, one second at 44.1 kHz.
 				loopPoint = introData.Length / 4; // Length is #16bit mono samples / 2; also # of 16bit stereo samples.
 				intro.Close();
-				if (introWasOgg)
+				if (introTranscoded)
 				{
 					File.Delete(introFile);
 				}
@@ -102,7 +102,7 @@ namespace wav2msu
 
 			// Decoded files get a .wav path beside the input; an empty string means decoding could
 			// not start or failed and has already been reported.
-			inFile = Ogg(inFile, ref transcoded);
+			inFile = Transcode(inFile, ref transcoded);
 			if (inFile == "")
 			{
 				return;
@@ -196,13 +196,13 @@ namespace wav2msu
 			return sampleDataLength;
 		}
 
-		private static string Ogg(string inFile, ref bool wasOgg)
+		private static string Transcode(string inFile, ref bool transcoded)
 		{
-			// Both decoders set wasOgg so the caller deletes the intermediate .wav; the decoder
+			// Both decoders set transcoded so the caller deletes the intermediate .wav; the decoder
 			// executable must be in the working directory.
 			if(inFile.EndsWith(".ogg"))
 			{
-				wasOgg = true;
+				transcoded = true;
 				if(!File.Exists("oggdec.exe"))
 				{
 					Console.WriteLine("File is in Ogg Vorbis format, but oggdec.exe is not available.");
@@ -231,7 +231,7 @@ namespace wav2msu
 			}
 			else if(inFile.EndsWith(".flac"))
 			{
-				wasOgg = true;
+				transcoded = true;
 				if(!File.Exists("flac.exe"))
 				{
 					Console.WriteLine("File is in FLAC format, but flac.exe is not available.");
@@ -257,7 +257,7 @@ namespace wav2msu
 				return outFile;
 			}
 
-			wasOgg = false;
+			transcoded = false;
 			return inFile;
 		}
 	}
