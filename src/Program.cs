@@ -211,7 +211,7 @@ namespace wav2msu
 
 				string inPathNoExt = Path.Combine(Path.GetDirectoryName(inFile), Path.GetFileNameWithoutExtension(inFile));
 				string outFile = inPathNoExt + ".wav";
-				Process ogg = new System.Diagnostics.Process();
+				Process ogg = new Process();
 				ogg.StartInfo.FileName = "oggdec.exe";
 
 				// Options ask oggdec for 16-bit output; the produced file is assumed to take the
@@ -240,7 +240,7 @@ namespace wav2msu
 
 				string inPathNoExt = Path.Combine(Path.GetDirectoryName(inFile), Path.GetFileNameWithoutExtension(inFile));
 				string outFile = inPathNoExt + ".wav";
-				Process flac = new System.Diagnostics.Process();
+				Process flac = new Process();
 				flac.StartInfo.FileName = "flac.exe";
 
 				flac.StartInfo.Arguments = "-d \"" + inFile + "\""; 
